@@ -177,10 +177,14 @@ public sealed class TonArchiveReader
     {
         var dedupCache = new Dictionary<string, byte[]>();
         int extractedCount = 0;
+        (_lexiconWordKeyUtf8, _lexiconPatternKeyUtf8) = ReadLexiconKeys(stream, reader, header, entries, encryption,
+            zstdDecomp, brotliDecomp, lzmaDecomp, ppmdDecomp);
 
         foreach (var entry in entries)
         {
             ct.ThrowIfCancellationRequested();
+            if (_extractLexiconLayer && LexiconConstants.IsReservedRelativePath(entry.RelativePath))
+                continue;
             if (!ShouldExtract(entry.RelativePath))
             {
                 log($"  Skipping: {entry.RelativePath}");
@@ -508,6 +512,10 @@ public sealed class TonArchiveReader
             result = ReadNonSolidSingleEntryBytes(
                 stream, reader, header, target, encryption,
                 zstdDecomp, brotliDecomp, lzmaDecomp, ppmdDecomp);
+            var (wordKey, patternKey) = ReadLexiconKeys(stream, reader, header, entries, encryption,
+                zstdDecomp, brotliDecomp, lzmaDecomp, ppmdDecomp);
+            if (wordKey != null && patternKey != null)
+                result = LexiconDecoder.RestoreOriginal(result, target.RelativePath, wordKey, patternKey);
         }
 
         if (!HashEngine.Verify(result, target.FileHash))
@@ -531,6 +539,18 @@ public sealed class TonArchiveReader
             fileData.Write(decompressed);
         }
         return fileData.ToArray();
+    }
+
+    /// <summary>The lexicon layer's word and pattern keys; nulls when the archive has no layer.</summary>
+    private (byte[]? WordKey, byte[]? PatternKey) ReadLexiconKeys(
+        Stream stream, BinaryReader reader, TonHeader header, List<TonFileEntry> entries, TonEncryption? encryption,
+        ZstdAlgorithm zstdDecomp, BrotliAlgorithm brotliDecomp, LzmaAlgorithm lzmaDecomp, PpmdAlgorithm ppmdDecomp)
+    {
+        if (!header.Flags.HasFlag(TonFlags.LexiconLayer))
+            return (null, null);
+        byte[] Read(string name) => ReadNonSolidSingleEntryBytes(stream, reader, header,
+            entries.First(e => e.RelativePath == name), encryption, zstdDecomp, brotliDecomp, lzmaDecomp, ppmdDecomp);
+        return (Read(LexiconConstants.WordKeyRelativePath), Read(LexiconConstants.PatternKeyRelativePath));
     }
 
     private byte[] ReadSolidSingleEntryBytes(
@@ -695,6 +715,8 @@ public sealed class TonArchiveReader
             }
             else
             {
+                var (wordKey, patternKey) = ReadLexiconKeys(stream, reader, header, entries, encryption,
+                    zstdDecomp, brotliDecomp, lzmaDecomp, ppmdDecomp);
                 for (int i = 0; i < entries.Count; i++)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -705,6 +727,8 @@ public sealed class TonArchiveReader
                         byte[] raw = ReadNonSolidSingleEntryBytes(
                             stream, reader, header, entry, encryption,
                             zstdDecomp, brotliDecomp, lzmaDecomp, ppmdDecomp);
+                        if (wordKey != null && patternKey != null)
+                            raw = LexiconDecoder.RestoreOriginal(raw, entry.RelativePath, wordKey, patternKey);
                         if (raw.Length != (long)entry.OriginalSize)
                         {
                             issues.Add(new DeepVerifyIssue
@@ -904,7 +928,7 @@ public sealed class TonArchiveReader
         return true;
     }
 
-    private static bool MatchGlob(string input, string pattern)
+    internal static bool MatchGlob(string input, string pattern)
     {
         if (pattern == "*") return true;
         if (pattern.StartsWith("*."))

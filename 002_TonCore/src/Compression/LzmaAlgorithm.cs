@@ -24,7 +24,7 @@ public sealed class LzmaAlgorithm : ICompressionAlgorithm
 
         var lzmaProps = new LzmaEncoderProperties(
             eos: false,
-            dictionarySize: dictSize,
+            dictionary: dictSize,
             numFastBytes: numFastBytes);
 
         using var output = new MemoryStream();
