@@ -393,11 +393,11 @@ public partial class CompressWindow : Window
         return method.ToLowerInvariant() switch
         {
             "auto" => CompressionMethod.Auto,
-            "zstd" or "zstandard" => CompressionMethod.Zstandard,
+            "zstd" or "zstandard" => CompressionMethod.Zstd,
             "brotli" => CompressionMethod.Brotli,
             "lzma" => CompressionMethod.Lzma,
             "ppmd" => CompressionMethod.Ppmd,
-            "none" or "store" => CompressionMethod.None,
+            "none" or "store" => CompressionMethod.Store,
             _ => CompressionMethod.Auto,
         };
     }

@@ -244,9 +244,9 @@ public partial class MainWindow : Window
                 "WinTON",
                 MessageSeverity.Warning);
 
-        // remember: true lets the compress dialog store its choices from the shell flow. The
-        // toolbar Add passes false.
-        var win = new CompressWindow(paths, remember: true);
+        // loadShellProfile: true starts the compress dialog from the shell profile. The toolbar Add
+        // passes false.
+        var win = new CompressWindow(paths, loadShellProfile: true);
         AttachDialogOwner(win);
         win.ShowActivated = true;
         if (win.ShowDialog() != true || win.Result is null)
@@ -935,7 +935,7 @@ public partial class MainWindow : Window
 
     private async Task ShowCompressDialogAsync(IReadOnlyList<string>? initial = null)
     {
-        var win = new CompressWindow(initial, remember: false);
+        var win = new CompressWindow(initial, loadShellProfile: false);
         AttachDialogOwner(win);
         if (win.ShowDialog() != true || win.Result is null)
             return;
@@ -1818,10 +1818,10 @@ public partial class MainWindow : Window
         sb.AppendLine($"  Flags:           {hdr.Flags}");
         sb.AppendLine($"  Encrypted:       {hdr.Flags.HasFlag(TonFlags.Encrypted)}");
         sb.AppendLine($"  Solid:           {hdr.Flags.HasFlag(TonFlags.Solid)}");
-        sb.AppendLine($"  Dedup:           {hdr.Flags.HasFlag(TonFlags.Dedup)}");
-        sb.AppendLine($"  Dictionary:      {hdr.Flags.HasFlag(TonFlags.Dictionary)}");
+        sb.AppendLine($"  Dedup:           {hdr.Flags.HasFlag(TonFlags.DedupEnabled)}");
+        sb.AppendLine($"  Dictionary:      {hdr.Flags.HasFlag(TonFlags.DictionaryEmbeded)}");
         sb.AppendLine($"  Metadata stripped: {hdr.Flags.HasFlag(TonFlags.MetadataStripped)}");
-        if (hdr.Flags.HasFlag(TonFlags.Dictionary))
+        if (hdr.Flags.HasFlag(TonFlags.DictionaryEmbeded))
             sb.AppendLine($"  Dictionary size: {TonArchiveWriter.FormatSize(hdr.Dictionary.Length)}");
         if (entries.Count > 0)
         {

@@ -55,7 +55,7 @@ public sealed class ShellCompressProfile
         "brotli" => CompressionMethod.Brotli,
         "lzma" => CompressionMethod.Lzma,
         "ppmd" => CompressionMethod.Ppmd,
-        "none" or "store" => CompressionMethod.None,
+        "none" or "store" => CompressionMethod.Store,
         _ => CompressionMethod.Auto,
     };
 }

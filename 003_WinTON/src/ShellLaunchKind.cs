@@ -1,0 +1,11 @@
+namespace WinTON;
+
+/// <summary>What an Explorer launch asks for (<see cref="ShellLaunch.Parse"/>).</summary>
+internal enum ShellLaunchKind
+{
+    None,
+    OpenArchive,
+    AddPaths,
+    ExtractDialog,
+    ExtractHere
+}
