@@ -6,12 +6,6 @@ namespace WinTON;
 /// <summary>Keeps <see cref="AppSettings"/> as <c>settings.json</c> in the WinTON folder under local application data.</summary>
 internal static class AppSettingsStore
 {
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-    };
-
     internal static string SettingsDirectory => ShellProfileStore.ProfileDirectory;
 
     private static string SettingsPath => Path.Combine(SettingsDirectory, "settings.json");
@@ -22,7 +16,7 @@ internal static class AppSettingsStore
         try
         {
             if (File.Exists(SettingsPath))
-                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath), JsonOptions) ?? new AppSettings();
+                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath), ShellProfileStore.JsonOptions) ?? new AppSettings();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -33,6 +27,6 @@ internal static class AppSettingsStore
     internal static void Save(AppSettings settings)
     {
         Directory.CreateDirectory(SettingsDirectory);
-        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, JsonOptions));
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, ShellProfileStore.JsonOptions));
     }
 }
