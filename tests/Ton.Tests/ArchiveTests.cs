@@ -370,12 +370,29 @@ public class ArchiveTests : IDisposable
         Assert.Equal(File.ReadAllText(_tree.File_("sub/code.cs")), File.ReadAllText(Path.Combine(dir, "code.cs")));
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void DialogCombinations_WithPasswordDictionaryAndDedup_RoundTrip(bool solid)
+    {
+        File.Copy(_tree.File_("readme.txt"), _tree.File_("sub/readme-copy.txt"));
+        var archive = Create(new TonCompressOptions
+        {
+            Password = "pw", Solid = solid, SolidContinuousStream = solid, TrainDictionary = true, EnableDedup = true,
+            EnableWholeFileDedup = true, EnableLexiconPipeline = true, OptimumRamMode = true, Threads = 2,
+            StrategyProfile = solid ? ArchiveCompressionStrategyProfile.MaximumRatio : ArchiveCompressionStrategyProfile.Fast
+        });
+        Assert.True(Header(archive, "pw").Flags.HasFlag(TonFlags.Encrypted));
+        AssertRoundTrip(archive, "pw");
+    }
+
     [Fact]
-    public void Cancellation_StopsTheWriter()
+    public void Writer_StopsOnCancellationAndMissingInput()
     {
         var o = Fast();
         o.CancellationToken = new CancellationToken(canceled: true);
         Assert.ThrowsAny<OperationCanceledException>(() => Create(o));
+        Assert.Throws<FileNotFoundException>(() => Create(Fast(), Path.Combine(_tree.Root, "missing")));
     }
 
     [Theory]
