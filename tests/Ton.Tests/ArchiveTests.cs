@@ -292,6 +292,8 @@ public class ArchiveTests : IDisposable
     public void LexiconLayer_KeysFirst_PreviewDeepVerifyAndPartialExtractRestore()
     {
         File.Delete(_tree.File_("blob.bin"));
+        File.WriteAllBytes(_tree.File_("sub/latin1.log"),
+            Encoding.Latin1.GetBytes(string.Concat(Enumerable.Repeat("café crème namespace dictionary\n", 400))));
         var o = Fast();
         o.EnableLexiconPipeline = true;
         var archive = Create(o);
@@ -322,6 +324,50 @@ public class ArchiveTests : IDisposable
         Assert.False(Header(archive).Flags.HasFlag(TonFlags.LexiconLayer));
         Assert.Contains(logLines, l => l.StartsWith("Lexicon layer not used"));
         AssertRoundTrip(archive);
+    }
+
+    [Fact]
+    public void LexiconLayer_WordTokensStayInThePrivateUseArea()
+    {
+        Directory.Delete(_tree.Data, recursive: true);
+        Directory.CreateDirectory(_tree.Data);
+        var words = Enumerable.Range(0, 2310).SelectMany(i => Enumerable.Repeat($"w{i:D5}abcdefghij", 4));
+        File.WriteAllText(_tree.File_("words.txt"), "\uF900 " + string.Join(' ', words));
+        var o = Fast();
+        o.EnableLexiconPipeline = true;
+        Assert.True(Header(Create(o)).Flags.HasFlag(TonFlags.LexiconLayer));
+    }
+
+    [Fact]
+    public void RawBitmapAndWave_RoundTripThroughTheirFilters()
+    {
+        var bmp = new MemoryStream();
+        var bw = new BinaryWriter(bmp);
+        bw.Write("BM"u8);
+        foreach (int v in new[] { 54 + 48 * 64 * 3, 0, 54, 40, 64, 48 })
+            bw.Write(v);
+        bw.Write((short)1);
+        bw.Write((short)24);
+        bw.Write(new byte[24]);
+        for (int y = 0; y < 48; y++)
+            for (int x = 0; x < 64; x++)
+                bw.Write([(byte)(x * 4), (byte)(y * 5), (byte)(x + y)]);
+        File.WriteAllBytes(_tree.File_("pic.bmp"), bmp.ToArray());
+
+        var wav = new MemoryStream();
+        var ww = new BinaryWriter(wav);
+        ww.Write("RIFF"u8);
+        ww.Write(36 + 40_000);
+        ww.Write("WAVEfmt "u8);
+        foreach (int v in new[] { 16, 0x10001, 44100, 88200, 0x100002 })
+            ww.Write(v);
+        ww.Write("data"u8);
+        ww.Write(40_000);
+        for (int i = 0; i < 20_000; i++)
+            ww.Write((short)(8000 * Math.Sin(i / 20.0)));
+        File.WriteAllBytes(_tree.File_("tone.wav"), wav.ToArray());
+
+        AssertRoundTrip(Create(Fast()));
     }
 
     [Fact]

@@ -424,7 +424,12 @@ public sealed class TonArchiveReader
             return Path.Combine(outputDir, Path.GetFileName(relativePath));
         }
         string rel = relativePath.Replace('/', Path.DirectorySeparatorChar);
-        return Path.Combine(outputDir, rel);
+        // A rooted path or ".." segments must not lead out of the output folder.
+        string root = Path.GetFullPath(outputDir + Path.DirectorySeparatorChar);
+        string dest = Path.GetFullPath(Path.Combine(root, rel));
+        if (!dest.StartsWith(root, StringComparison.Ordinal))
+            throw new InvalidDataException("Entry path leaves the output folder: " + relativePath);
+        return dest;
     }
 
     /// <summary>

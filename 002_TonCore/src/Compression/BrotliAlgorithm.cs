@@ -57,7 +57,6 @@ public sealed class BrotliAlgorithm : ICompressionAlgorithm
 
         var result = new byte[originalSize];
         int offset = 0;
-        // A stream that ends early leaves zeros in the rest of the array, with no error.
         while (offset < originalSize)
         {
             int read = brotli.Read(result, offset, originalSize - offset);
@@ -66,6 +65,8 @@ public sealed class BrotliAlgorithm : ICompressionAlgorithm
             offset += read;
         }
 
+        if (offset != originalSize)
+            throw new InvalidDataException($"Brotli decompressed {offset} bytes, expected {originalSize}.");
         return result;
     }
 

@@ -96,7 +96,7 @@ public sealed class LzmaAlgorithm : ICompressionAlgorithm
         }
 
         // Data that could not be decoded as LZMA is treated as a raw Deflate stream; short output
-        // is padded with zeros.
+        // is reported as corrupt.
         using var inputStream = new MemoryStream(compressed.ToArray());
         using var deflateStream = new System.IO.Compression.DeflateStream(inputStream, System.IO.Compression.CompressionMode.Decompress);
         var resultBuffer = new byte[originalSize];
@@ -109,6 +109,8 @@ public sealed class LzmaAlgorithm : ICompressionAlgorithm
             offset += read;
         }
 
+        if (offset != originalSize)
+            throw new InvalidDataException($"LZMA decompressed {offset} bytes, expected {originalSize}.");
         return resultBuffer;
     }
 

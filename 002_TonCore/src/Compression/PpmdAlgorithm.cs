@@ -21,9 +21,10 @@ public sealed class PpmdAlgorithm : ICompressionAlgorithm
 
     public byte[] Compress(ReadOnlySpan<byte> data, int level)
     {
-        // For example, with defaults at level 9: order 8 + 3 = 11, and allocator 16 MB + 4.5 MB.
+        // For example, with defaults at level 9: order 8 + 3 = 11, and allocator 16 MB + 4.5 MB,
+        // rounded down to 20 MB, since the property bytes hold whole megabytes only.
         int modelOrder = Math.Clamp(ModelOrder + level / 3, 4, 16);
-        int allocSize = Math.Clamp(AllocatorSize + (level << 19), 1 << 20, 1 << 26);
+        int allocSize = Math.Clamp(AllocatorSize + (level << 19), 1 << 20, 1 << 26) & ~((1 << 20) - 1);
 
         var properties = new PpmdProperties(allocSize, modelOrder);
 

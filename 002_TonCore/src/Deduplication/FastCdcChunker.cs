@@ -74,9 +74,10 @@ public sealed class FastCdcChunker
             while (pos < available)
             {
                 int remaining = available - pos;
-                // Fewer than minSize bytes remain mid-stream; they are shifted to the front and
-                // the buffer is refilled. At end of stream, small tails are still chunked.
-                if (remaining < _minSize && read > 0)
+                // Fewer than maxSize bytes remain mid-stream; they are shifted to the front and
+                // the buffer is refilled, so a cut is never placed at the buffer end. At end of
+                // stream, small tails are still chunked.
+                if (remaining < _maxSize && read > 0)
                     break; // need more data before finding boundary
 
                 // Chunk boundaries depend only on the bytes from pos onward, so content inserted

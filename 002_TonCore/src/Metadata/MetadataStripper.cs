@@ -28,7 +28,8 @@ public static class MetadataStripper
     }
 
     /// <summary>
-    /// Strips all EXIF/APP1 markers from JPEG bytes directly.
+    /// Strips EXIF and the other APPn and COM segments from JPEG bytes directly, keeping the colour
+    /// segments: the ICC profile (APP2) and Adobe (APP14).
     /// </summary>
     private static byte[] StripJpegExif(ReadOnlySpan<byte> data)
     {
@@ -59,6 +60,8 @@ public static class MetadataStripper
                 // Big-endian segment length, which counts its own two bytes but not the marker, so
                 // skipping 2 + segLen lands on the next marker.
                 int segLen = (data[offset + 2] << 8) | data[offset + 3];
+                if (marker is 0xE2 or 0xEE)
+                    output.Write(data.Slice(offset, Math.Min(2 + segLen, data.Length - offset)));
                 offset += 2 + segLen;
                 continue;
             }
@@ -100,8 +103,9 @@ public static class MetadataStripper
             string chunkType = Encoding.ASCII.GetString(data.Slice(offset + 4, 4));
             int chunkTotalBytes = 12 + length;
 
-            // A truncated trailing chunk is kept raw rather than dropped.
-            if (offset + chunkTotalBytes > data.Length)
+            // A truncated trailing chunk, or one with a damaged (negative) length, is kept raw
+            // rather than dropped.
+            if (length < 0 || length > data.Length - offset - 12)
             {
                 output.Write(data.Slice(offset, data.Length - offset));
                 break;

@@ -65,12 +65,12 @@ internal static class BmpRowDeltaFilter
         byte[] out_ = src.ToArray();
         int pixByteStart = dataOffset;
 
-        // Walk bottom-up: pixel row 0 (bottom of image) stays literal,
-        // pixel rows 1..height-1 become deltas against the row above.
-        for (int row = 1; row < height; row++)
+        // Pixel row 0 (bottom of image) stays literal,
+        // pixel rows 1..height-1 become deltas against the row below.
+        for (int row = height - 1; row >= 1; row--)
         {
-            // Rows go upward, so each delta uses the original previous row; it is overwritten only
-            // on the next pass.
+            // Rows go downward, so each delta uses the original previous row, which is overwritten
+            // only on the next pass.
             int curRowStart  = pixByteStart +  row      * stride;
             int prevRowStart = pixByteStart + (row - 1) * stride;
             // Padding bytes are included, so the stride needs no special handling and the

@@ -23,11 +23,11 @@ public static class CompressPreprocess
             // Only the first 64 KiB is tested; 7.88 bits per byte is near random.
             if (EntropyAnalyzer.IsIncompressible(data[..probeLen], 7.88))
                 return PreprocessPipeline.Passthrough(data);
-            return PreprocessPipeline.Apply(data, fileType);
+            return PreprocessPipeline.Apply(data, fileType, filePath);
         }
 
         if (!alreadyComp)
-            return PreprocessPipeline.Apply(data, fileType);
+            return PreprocessPipeline.Apply(data, fileType, filePath);
 
         // Formats that are already compressed get the None marker and the raw bytes, with no
         // filtering at all.

@@ -92,8 +92,10 @@ public static class FileTypeDetector
     public static bool IsAlreadyCompressed(string filePath)
     {
         var type = Detect(filePath);
-        // PNG, BMP, WAV and the other image and audio types all count as compressed here, so
-        // PrepareBlock never filters them, including uncompressed BMP.
+        // PNG and the other image and audio types count as compressed here, so PrepareBlock does
+        // not filter them; raw BMP and WAV are left to their row and sample filters.
+        if (Path.GetExtension(filePath).ToLowerInvariant() is ".bmp" or ".wav")
+            return false;
         return type is DetectedFileType.Image or DetectedFileType.Audio
                     or DetectedFileType.Video or DetectedFileType.CompressedArchive;
     }

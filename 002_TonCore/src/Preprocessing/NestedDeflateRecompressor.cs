@@ -100,7 +100,15 @@ public static class NestedDeflateRecompressor
             using var compressed = new MemoryStream(data.ToArray(), writable: false);
             using var gz = new GZipStream(compressed, CompressionMode.Decompress);
             using var rawMs = new MemoryStream();
-            gz.CopyTo(rawMs);
+            // The decompressed size is capped like the input, so a small file that expands to
+            // gigabytes is left unchanged.
+            var chunk = new byte[81920];
+            int n;
+            while ((n = gz.Read(chunk)) > 0)
+            {
+                if (rawMs.Length + n > MaxFileBytes) return null;
+                rawMs.Write(chunk, 0, n);
+            }
             raw = rawMs.ToArray();
             // An empty decompression is treated as unrecognized.
             if (raw.Length == 0) return null;

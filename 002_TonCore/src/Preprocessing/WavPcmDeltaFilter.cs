@@ -30,7 +30,7 @@ internal static class WavPcmDeltaFilter
 
         var dataSize = BinaryPrimitives.ReadInt32LittleEndian(src[(dataOff + 4)..]);
         var payloadStart = dataOff + 8;
-        if (payloadStart + dataSize > src.Length || dataSize < 4)
+        if (dataSize > src.Length - payloadStart || dataSize < 4)
             return null;
 
         var o = src.ToArray();

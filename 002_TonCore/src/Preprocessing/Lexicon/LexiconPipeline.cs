@@ -25,6 +25,12 @@ public static class LexiconPipeline
     /// </summary>
     private static readonly Regex ParagraphSplit = new(@"(?:\r?\n){2,}", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
+    /// <summary>
+    /// Throws on invalid bytes, so files that are not UTF-8 text stay out of the word pass and are
+    /// not rewritten with replacement characters.
+    /// </summary>
+    private static readonly UTF8Encoding StrictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
+
     private const int MinFlexibleTokenChars = 7;
     private const int MaxFlexibleTokenChars = 4096;
     private const int WordTokenUtf8Length = 3;
@@ -101,7 +107,7 @@ public static class LexiconPipeline
                 string text;
                 try
                 {
-                    text = Encoding.UTF8.GetString(rawBytes);
+                    text = StrictUtf8.GetString(rawBytes);
                 }
                 catch
                 {
@@ -130,14 +136,14 @@ public static class LexiconPipeline
         var privateSlot = 0;
         foreach (var word in selected)
         {
-            if (privateSlot >= 4095)
+            if (privateSlot >= 0x900)
             {
                 break;
             }
 
-            // Slots are capped at 4095 so the sentinel tops out at 0xFFFE and never wraps past the
-            // char range. Every such char encodes to 3 UTF-8 bytes, which is what
-            // WordTokenUtf8Length assumes.
+            // Slots are capped at 0x900 so the sentinel tops out at 0xF8FF and never leaves the
+            // private-use area for real characters. Every such char encodes to 3 UTF-8 bytes, which
+            // is what WordTokenUtf8Length assumes.
             var sentinel = (char)(0xF000 + privateSlot++);
             vWord[word] = sentinel.ToString();
         }
@@ -153,7 +159,17 @@ public static class LexiconPipeline
                 continue;
             }
 
-            var text = Encoding.UTF8.GetString(bytes);
+            string text;
+            try
+            {
+                text = StrictUtf8.GetString(bytes);
+            }
+            catch (DecoderFallbackException)
+            {
+                done++;
+                continue;
+            }
+
             foreach (var w in selected)
             {
                 if (!vWord.TryGetValue(w, out var tok))
