@@ -57,7 +57,7 @@ public sealed class CompressResult
                 var trimmed = Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 var parent = Path.GetDirectoryName(trimmed);
                 if (string.IsNullOrEmpty(parent))
-                    parent = trimmed;
+                    parent = Path.GetPathRoot(p);
                 var leaf = Path.GetFileName(trimmed);
                 if (string.IsNullOrEmpty(leaf))
                     leaf = "archive";

@@ -101,9 +101,8 @@ public partial class CompressWindow : Window
             "none" => "store",
             _ => m,
         };
-        // ppmd is absent here, so a profile asking for ppmd falls back to auto even though the
-        // combo offers it. Any name outside this list becomes auto.
-        var allowedMethods = new[] { "auto", "zstd", "brotli", "lzma", "store" };
+        // Any name outside the combo's list becomes auto.
+        var allowedMethods = new[] { "auto", "zstd", "brotli", "lzma", "ppmd", "store" };
         MethodCombo.SelectedItem = allowedMethods.Contains(m) ? m : "auto";
         // Clamping keeps out-of-range stored levels within the slider's 1–22 range instead of
         // letting the slider coerce them.

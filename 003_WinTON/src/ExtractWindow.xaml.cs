@@ -71,7 +71,11 @@ public partial class ExtractWindow : Window
         Overwrite = ChkOverwrite.IsChecked == true;
         Flat = ChkFlat.IsChecked == true;
         Verbose = ChkVerbose.IsChecked == true;
-        var userIncludes = SplitPatterns(IncludeFilterBox.Text);
+        // The box still showing the preset unedited counts as empty, so preset paths with spaces
+        // are not split.
+        var userIncludes = _presetInclude != null && IncludeFilterBox.Text == string.Join(Environment.NewLine, _presetInclude)
+            ? []
+            : SplitPatterns(IncludeFilterBox.Text);
         // Typed includes replace the preset list entirely; the preset is used only when the box is
         // empty.
         IncludePatterns = userIncludes.Count > 0 ? userIncludes : _presetInclude?.ToList() ?? [];

@@ -238,11 +238,14 @@ public partial class MainWindow : Window
     private async Task RunShellAddPathsAsync(IReadOnlyList<string> paths)
     {
         if (paths.Count == 0)
+        {
             ThemedMessage.Show(null,
                 "No valid files or folders were received from Explorer for Add to WinTON archive.\n\n" +
                 "Select items again and retry from the context menu.",
                 "WinTON",
                 MessageSeverity.Warning);
+            return;
+        }
 
         // loadShellProfile: true starts the compress dialog from the shell profile. The toolbar Add
         // passes false.
@@ -324,9 +327,10 @@ public partial class MainWindow : Window
         if (text.Length == 0)
             return;
 
-        // The search starts at the caret, clamped to the document length so a stale caret cannot
-        // index past the end.
-        var from = Math.Clamp(PreviewEditor.CaretOffset, 0, text.Length);
+        // The search starts at the caret (backward: at the selection start, so the selected match
+        // is not found again), clamped to the document length so a stale caret cannot index past
+        // the end.
+        var from = Math.Clamp(forward ? PreviewEditor.CaretOffset : PreviewEditor.SelectionStart, 0, text.Length);
         var regex = PreviewFindRegex.IsChecked == true;
         var matchCase = PreviewMatchCase.IsChecked == true;
         var wholeWord = PreviewWholeWord.IsChecked == true;
@@ -1330,16 +1334,19 @@ public partial class MainWindow : Window
         if (behavior == "skip")
             return false;
 
+        // The cached entries are reused only for the archive that is currently open. The copy is
+        // taken here on the UI thread, which alone changes the list; the check runs on a worker
+        // thread. Other archives are listed from disk with the current password.
+        var cached = _archiveEntries.Count > 0 &&
+                     string.Equals(_archivePath, archivePath, StringComparison.OrdinalIgnoreCase)
+            ? _archiveEntries.ToList()
+            : null;
         var anyExistOnDisk = await Task.Run(() =>
         {
             IReadOnlyList<TonFileEntry> entries;
-            // The cached entries are reused only for the archive that is currently open. A copy is
-            // taken because this runs on a worker thread. Other archives are listed from disk with
-            // the current password.
-            if (_archiveEntries.Count > 0 &&
-                string.Equals(_archivePath, archivePath, StringComparison.OrdinalIgnoreCase))
+            if (cached != null)
             {
-                entries = _archiveEntries.ToList();
+                entries = cached;
             }
             else
             {
@@ -1348,7 +1355,16 @@ public partial class MainWindow : Window
                     Password = _password,
                     Log = _ => { }
                 });
-                entries = rd.ListArchive(archivePath);
+                try
+                {
+                    entries = rd.ListArchive(archivePath);
+                }
+                catch (InvalidOperationException)
+                {
+                    // Encrypted and no or a wrong password: nothing is known to clash, so existing
+                    // files are kept, and the extraction's retry loop asks for the password.
+                    return false;
+                }
             }
 
             foreach (var e in entries)
@@ -1869,9 +1885,10 @@ public partial class MainWindow : Window
 
     private async Task OpenArchiveAsync(string path, bool thenShowExtract = false)
     {
-        // The password is cleared before listing. The first attempt therefore always runs without
-        // one, and a password from the previously open archive is never reused.
-        _password = null;
+        // The attempts use a password of their own. The first one always runs without one, so a
+        // password from the previously open archive is never reused, and that archive keeps its
+        // password until this one opens.
+        string? password = null;
         PathBox.Text = path;
         List<TonFileEntry>? list = null;
         Exception? failedOpen = null;
@@ -1886,7 +1903,7 @@ public partial class MainWindow : Window
                 {
                     var rd = new TonArchiveReader(new TonExtractOptions
                     {
-                        Password = _password,
+                        Password = password,
                         Log = AppendLog
                     });
                     return rd.ListArchive(path);
@@ -1903,7 +1920,7 @@ public partial class MainWindow : Window
                 AttachDialogOwner(dlg);
                 if (dlg.ShowDialog() != true)
                     return;
-                _password = dlg.Password;
+                password = dlg.Password;
                 continue;
             }
 
@@ -1921,6 +1938,7 @@ public partial class MainWindow : Window
         // From here the archive counts as open. The browse path resets to root, the preview is
         // cleared, and the entry list is rebuilt before the view refreshes.
         _archivePath = path;
+        _password = password;
         _browsePath = "";
         ClearPreviewPane();
         _archiveEntries.Clear();
