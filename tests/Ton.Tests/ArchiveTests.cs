@@ -303,7 +303,7 @@ public class ArchiveTests : IDisposable
         Assert.Equal([LexiconConstants.WordKeyRelativePath, LexiconConstants.PatternKeyRelativePath],
             entries.Take(2).Select(e => e.RelativePath));
         var wordKey = reader.ReadEntryUncompressed(archive, entries[0]);
-        Assert.NotEmpty(System.Text.Json.JsonSerializer.Deserialize<LexiconWordListFile>(wordKey)!.W);
+        Assert.NotEmpty(System.Text.Json.JsonSerializer.Deserialize<LexiconWordListFile>(wordKey)!.Words);
         AssertRoundTrip(archive);
 
         var dir = Extract(archive, new TonExtractOptions { IncludePatterns = ["*.txt"] });

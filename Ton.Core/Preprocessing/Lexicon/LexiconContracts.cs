@@ -47,21 +47,21 @@ public static class LexiconDecoder
         var cur = afterPreprocessReverse.ToArray();
 
         // Undo pattern tokenization in reverse order (last pattern first).
-        for (var i = pl.R.Count - 1; i >= 0; i--)
+        for (var i = pl.Rounds.Count - 1; i >= 0; i--)
         {
-            var row = pl.R[i];
-            var literal = Convert.FromBase64String(row.P);
-            var token = Convert.FromBase64String(row.K);
+            var row = pl.Rounds[i];
+            var literal = Convert.FromBase64String(row.Pattern);
+            var token = Convert.FromBase64String(row.Token);
             cur = ReplaceAllNonOverlappingBytes(cur, token, literal);
         }
 
         // Undo word tokenization (longest source first).
-        foreach (var e in wl.W.OrderByDescending(x => x.S.Length))
+        foreach (var e in wl.Words.OrderByDescending(x => x.Word.Length))
         {
-            if (string.IsNullOrEmpty(e.T) || string.IsNullOrEmpty(e.S))
+            if (string.IsNullOrEmpty(e.Token) || string.IsNullOrEmpty(e.Word))
                 continue;
-            var token = System.Text.Encoding.UTF8.GetBytes(e.T);
-            var literal = System.Text.Encoding.UTF8.GetBytes(e.S);
+            var token = System.Text.Encoding.UTF8.GetBytes(e.Token);
+            var literal = System.Text.Encoding.UTF8.GetBytes(e.Word);
             cur = ReplaceAllNonOverlappingBytes(cur, token, literal);
         }
 
@@ -99,26 +99,26 @@ public static class LexiconDecoder
 /// <summary>JSON `.key` payload for tokenized word substitutions.</summary>
 public sealed class LexiconWordListFile
 {
-    [JsonPropertyName("v")] public int V { get; set; } = 1;
-    [JsonPropertyName("w")] public List<LexiconWordEntry> W { get; set; } = new();
+    [JsonPropertyName("v")] public int Version { get; set; } = 1;
+    [JsonPropertyName("w")] public List<LexiconWordEntry> Words { get; set; } = new();
 }
 
 public sealed class LexiconWordEntry
 {
-    [JsonPropertyName("s")] public string S { get; set; } = "";
-    [JsonPropertyName("t")] public string T { get; set; } = "";
+    [JsonPropertyName("s")] public string Word { get; set; } = "";
+    [JsonPropertyName("t")] public string Token { get; set; } = "";
 }
 
 public sealed class LexiconPatternListFile
 {
-    [JsonPropertyName("v")] public int V { get; set; } = 1;
-    [JsonPropertyName("r")] public List<LexiconPatternRound> R { get; set; } = new();
+    [JsonPropertyName("v")] public int Version { get; set; } = 1;
+    [JsonPropertyName("r")] public List<LexiconPatternRound> Rounds { get; set; } = new();
 }
 
 public sealed class LexiconPatternRound
 {
-    [JsonPropertyName("p")] public string P { get; set; } = "";
-    [JsonPropertyName("k")] public string K { get; set; } = "";
+    [JsonPropertyName("p")] public string Pattern { get; set; } = "";
+    [JsonPropertyName("k")] public string Token { get; set; } = "";
 }
 
 /// <summary>Which source files participate in word/pattern lexicon mining.</summary>

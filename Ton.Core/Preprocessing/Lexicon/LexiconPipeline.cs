@@ -55,8 +55,8 @@ public static class LexiconPipeline
         CancellationToken ct,
         IProgress<ArchiveProgress>? prog)
     {
-        var workScale = fullPaths.Count;
-        void ci(string status, double? task = null, double? overall = null)
+        var fileCount = fullPaths.Count;
+        void Report(string status, double? task = null, double? overall = null)
         {
             prog?.Report(new ArchiveProgress(status, task, overall));
         }
@@ -69,8 +69,8 @@ public static class LexiconPipeline
         // Overall progress is split as follows: reading ends at 0.10, word analysis starts at
         // 0.12, the word pass at 0.22, the pattern phases run from 0.38 to 0.72, and finalizing
         // reports 0.75.
-        ci("Preparing content…", 0, 0.02);
-        for (var fileIndex = 0; fileIndex < workScale; fileIndex++)
+        Report("Preparing content…", 0, 0.02);
+        for (var fileIndex = 0; fileIndex < fileCount; fileIndex++)
         {
             ct.ThrowIfCancellationRequested();
             var fp = fullPaths[fileIndex];
@@ -84,11 +84,11 @@ public static class LexiconPipeline
             var original = File.ReadAllBytes(fp);
             originals[fp] = (original.Length, HashEngine.Hash(original));
             work[fp] = original;
-            ci($"Preparing content {fileIndex + 1}/{workScale}", (fileIndex + 1.0) / Math.Max(1, workScale),
-                0.02 + 0.08 * (fileIndex + 1.0) / Math.Max(1, workScale));
+            Report($"Preparing content {fileIndex + 1}/{fileCount}", (fileIndex + 1.0) / Math.Max(1, fileCount),
+                0.02 + 0.08 * (fileIndex + 1.0) / Math.Max(1, fileCount));
         }
 
-        ci("Analyzing content…", 0, 0.12);
+        Report("Analyzing content…", 0, 0.12);
         // Plain words must be at least 6 characters, whatever the option says.
         var alphaMin = Math.Max(6, Math.Max(2, options.LexiconMinWordLength));
         var counts = new ConcurrentDictionary<string, int>(StringComparer.Ordinal);
@@ -130,9 +130,7 @@ public static class LexiconPipeline
             .Select(kv => kv.Key)
             .ToList();
 
-        bool BinaryPhasePath(string p) => LexiconPatternFileFilter.IsBinaryPatternSource(p);
-
-        var vWord = new Dictionary<string, string>(StringComparer.Ordinal);
+        var wordTokens = new Dictionary<string, string>(StringComparer.Ordinal);
         var privateSlot = 0;
         foreach (var word in selected)
         {
@@ -144,11 +142,11 @@ public static class LexiconPipeline
             // Slots are capped at 0x900 so the sentinel tops out at 0xF8FF and never leaves the
             // private-use area for real characters. Every such char encodes to 3 UTF-8 bytes, which
             // is what WordTokenUtf8Length assumes.
-            var sentinel = (char)(0xF000 + privateSlot++);
-            vWord[word] = sentinel.ToString();
+            var sentinel = (char)(LexiconConstants.WordTokenStart + privateSlot++);
+            wordTokens[word] = sentinel.ToString();
         }
 
-        ci("Optimization pass…", 0, 0.22);
+        Report("Optimization pass…", 0, 0.22);
         var done = 0;
         foreach (var fp in fullPaths.Where(p => !LexiconConstants.IsVirtualPath(p)))
         {
@@ -172,7 +170,7 @@ public static class LexiconPipeline
 
             foreach (var w in selected)
             {
-                if (!vWord.TryGetValue(w, out var tok))
+                if (!wordTokens.TryGetValue(w, out var tok))
                 {
                     continue;
                 }
@@ -184,12 +182,12 @@ public static class LexiconPipeline
 
             work[fp] = Encoding.UTF8.GetBytes(text);
             done++;
-            ci($"Optimization pass — file {done}", (double)done / Math.Max(1, workScale), 0.22 + 0.13 * done / Math.Max(1, workScale));
+            Report($"Optimization pass — file {done}", (double)done / Math.Max(1, fileCount), 0.22 + 0.13 * done / Math.Max(1, fileCount));
         }
 
         var wordFile = new LexiconWordListFile
         {
-            W = vWord.Select(kv => new LexiconWordEntry { S = kv.Key, T = kv.Value }).ToList()
+            Words = wordTokens.Select(kv => new LexiconWordEntry { Word = kv.Key, Token = kv.Value }).ToList()
         };
         var wordKeyBytes = JsonSerializer.SerializeToUtf8Bytes(wordFile, JsonOpts);
 
@@ -197,29 +195,29 @@ public static class LexiconPipeline
         // The pattern phases work on a copy that also holds the serialized word list, so repeated
         // bytes inside the word key are shrunk too.
         var patternWork = new Dictionary<string, byte[]>(work, StringComparer.OrdinalIgnoreCase);
-        patternWork[LexiconConstants.VirtualPathFor("filewordlist.key")] = wordKeyBytes.ToArray();
+        patternWork[LexiconConstants.VirtualPathFor(LexiconConstants.WordKeyRelativePath)] = wordKeyBytes.ToArray();
 
         var roundPlanMin = Math.Max(1, options.LexiconMinPatternGainBytes);
         var (patternMaxRounds, patternMinGain) = EstimatePatternRoundPlan(patternWork.Values.ToArray(), options, roundPlanMin, ct);
 
-        var vWordPath = LexiconConstants.VirtualPathFor("filewordlist.key");
+        var wordKeyPath = LexiconConstants.VirtualPathFor(LexiconConstants.WordKeyRelativePath);
 
         RunPatternMacroPhases(
             patternWork,
             plannedRounds,
-            textPhasePath: path => string.Equals(path, vWordPath, StringComparison.OrdinalIgnoreCase) ||
+            textPhasePath: path => string.Equals(path, wordKeyPath, StringComparison.OrdinalIgnoreCase) ||
                                   LexiconPatternFileFilter.IsTextPatternSource(path),
-            binaryPhasePath: BinaryPhasePath,
+            binaryPhasePath: LexiconPatternFileFilter.IsBinaryPatternSource,
             maxRounds: patternMaxRounds,
             minGain: patternMinGain,
             patternLenCount: PatternLengths.Length,
             options: options,
             ct: ct,
-            report: ci,
+            report: Report,
             progStart: 0.38,
             progSpan: 0.34);
 
-        var patternKeyBytes = JsonSerializer.SerializeToUtf8Bytes(new LexiconPatternListFile { R = plannedRounds }, JsonOpts);
+        var patternKeyBytes = JsonSerializer.SerializeToUtf8Bytes(new LexiconPatternListFile { Rounds = plannedRounds }, JsonOpts);
 
         var transformed = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         foreach (var kv in patternWork.Where(kv => !LexiconConstants.IsVirtualPath(kv.Key)))
@@ -229,18 +227,18 @@ public static class LexiconPipeline
 
         // The word key is read back from patternWork after the pattern rounds ran. To decode, undo
         // the pattern rounds first, then the word substitutions.
-        transformed[LexiconConstants.VirtualPathFor("filewordlist.key")] =
-            patternWork[LexiconConstants.VirtualPathFor("filewordlist.key")].ToArray();
-        transformed[LexiconConstants.VirtualPathFor("filepatternlist.key")] = patternKeyBytes;
+        transformed[LexiconConstants.VirtualPathFor(LexiconConstants.WordKeyRelativePath)] =
+            patternWork[LexiconConstants.VirtualPathFor(LexiconConstants.WordKeyRelativePath)].ToArray();
+        transformed[LexiconConstants.VirtualPathFor(LexiconConstants.PatternKeyRelativePath)] = patternKeyBytes;
 
         log($"Adaptive preprocessing applied: {plannedRounds.Count} optimization round(s).");
 
-        ci("Finalizing preprocessing…", 1, 0.75);
+        Report("Finalizing preprocessing…", 1, 0.75);
         return new Result
         {
             TransformedByFullPath = transformed,
             OriginalMetaByFullPath = originals,
-            WordKeyUtf8 = transformed[LexiconConstants.VirtualPathFor("filewordlist.key")],
+            WordKeyUtf8 = transformed[LexiconConstants.VirtualPathFor(LexiconConstants.WordKeyRelativePath)],
             PatternKeyUtf8 = patternKeyBytes
         };
     }
@@ -249,7 +247,7 @@ public static class LexiconPipeline
     /// A key counts as flexible if it has any char outside ASCII letters, digits and '_'.
     /// Regex-matched words therefore never count as flexible.
     /// </summary>
-    private static bool IsFlexishToken(string key)
+    private static bool IsFlexibleToken(string key)
     {
         foreach (var ch in key)
         {
@@ -279,7 +277,7 @@ public static class LexiconPipeline
                 continue;
             }
 
-            if (!IsFlexishToken(line))
+            if (!IsFlexibleToken(line))
             {
                 continue;
             }
@@ -297,7 +295,7 @@ public static class LexiconPipeline
                 continue;
             }
 
-            if (!IsFlexishToken(line))
+            if (!IsFlexibleToken(line))
             {
                 continue;
             }
@@ -315,14 +313,14 @@ public static class LexiconPipeline
     /// <summary>
     /// Flexible tokens need 4 hits at 7+ chars, or 3 hits at 32+ chars.
     /// </summary>
-    private static bool QualifiesFlexishWord(string key, int occurrences) =>
+    private static bool QualifiesFlexibleWord(string key, int occurrences) =>
         (occurrences >= 4 && key.Length >= MinFlexibleTokenChars) || (occurrences >= 3 && key.Length >= 32);
 
     private static bool QualifiesWordCandidate(string key, int occurrences)
     {
-        if (IsFlexishToken(key))
+        if (IsFlexibleToken(key))
         {
-            return QualifiesFlexishWord(key, occurrences);
+            return QualifiesFlexibleWord(key, occurrences);
         }
 
         return QualifiesForLexiconWord(key.Length, occurrences);
@@ -406,7 +404,7 @@ public static class LexiconPipeline
         string phaseLabel)
     {
         var phaseRoundsApplied = 0;
-        var maxWindowScratch = 0;
+        var bestSaved = 0;
         var lastWin = 0;
         var segSpan = Math.Max(1e-6d, progressSegmentEnd - progressSegmentStart);
         // Each round records at most one pattern, and stops early when no eligible path or
@@ -445,7 +443,7 @@ public static class LexiconPipeline
             // Pattern tokens count up from 0xE000, one per recorded round across all phases. They
             // stay 3-byte UTF-8 sequences as long as the round total stays small; a hard cap of 32
             // rounds per phase keeps it there.
-            var token = (char)(0xE000 + patternRounds.Count);
+            var token = (char)(LexiconConstants.PatternTokenStart + patternRounds.Count);
             var tokenUtf8 = Encoding.UTF8.GetBytes(token.ToString());
             // A pattern that can't shrink below its own token ends the phase instead of being
             // recorded.
@@ -456,8 +454,8 @@ public static class LexiconPipeline
 
             patternRounds.Add(new LexiconPatternRound
             {
-                P = Convert.ToBase64String(patternBytes),
-                K = Convert.ToBase64String(tokenUtf8)
+                Pattern = Convert.ToBase64String(patternBytes),
+                Token = Convert.ToBase64String(tokenUtf8)
             });
 
             phaseRoundsApplied++;
@@ -495,7 +493,7 @@ public static class LexiconPipeline
                 }
             }
 
-            maxWindowScratch = Math.Max(maxWindowScratch, saved);
+            bestSaved = Math.Max(bestSaved, saved);
 
             // Dynamic early exit: stop when marginal savings drop sharply versus best so far.
             if (round >= 4)
@@ -503,7 +501,7 @@ public static class LexiconPipeline
                 // Worked example: minGain 40, best so far 5000 and last win 1000 give a floor of
                 // max(80, 200, 200) = 200. A round saving under 200 ends the phase. The check only
                 // starts from round 5.
-                var relativeFloor = Math.Max(minGain * 2, Math.Max(maxWindowScratch / 25, lastWin / 5));
+                var relativeFloor = Math.Max(minGain * 2, Math.Max(bestSaved / 25, lastWin / 5));
                 if (saved < relativeFloor)
                 {
                     break;
