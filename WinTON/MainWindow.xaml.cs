@@ -1801,8 +1801,8 @@ public partial class MainWindow : Window
             var text = await Task.Run(() => BuildInfoText(path, pwd));
             var win = new ArchiveInfoWindow(
                 text,
-                () => TryReadLexiconKeyText(path, pwd, "filewordlist.key"),
-                () => TryReadLexiconKeyText(path, pwd, "filepatternlist.key"));
+                () => TryReadLexiconKeyText(path, pwd, LexiconConstants.WordKeyRelativePath),
+                () => TryReadLexiconKeyText(path, pwd, LexiconConstants.PatternKeyRelativePath));
             AttachDialogOwner(win);
             win.ShowDialog();
         }

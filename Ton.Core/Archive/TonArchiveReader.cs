@@ -61,9 +61,6 @@ public sealed class TonArchiveReader
         // Setup encryption if needed
         var encryption = SetupEncryption(header, log);
 
-        // Set dictionary if present
-        var dictionary = header.Dictionary;
-
         // Read file table
         var entries = ReadFileTable(stream, reader, header, encryption);
         log($"  Contains {entries.Count} file(s).");
@@ -74,7 +71,7 @@ public sealed class TonArchiveReader
         long doneBytes = 0;
         Emit("Extracting…", 0);
 
-        (var zstdDecomp, var brotliDecomp, var lzmaDecomp, var ppmdDecomp) = CreatePayloadDecompressors(dictionary);
+        (var zstdDecomp, var brotliDecomp, var lzmaDecomp, var ppmdDecomp) = CreatePayloadDecompressors(header.Dictionary);
 
         Directory.CreateDirectory(outputDir);
 
@@ -342,7 +339,7 @@ public sealed class TonArchiveReader
 
         if (dedupRef == 1)
         {
-            string hashHex = Convert.ToHexString(reader.ReadBytes(32));
+            string hashHex = Convert.ToHexString(reader.ReadBytes(TonConstants.HashSize));
             if (dedupCache != null && dedupCache.TryGetValue(hashHex, out byte[]? cached))
                 return cached;
             throw new InvalidDataException($"Dedup reference not found: {hashHex}");
@@ -383,11 +380,11 @@ public sealed class TonArchiveReader
         string rel = entry.RelativePath.Replace('\\', '/');
         if (_extractLexiconLayer)
         {
-            if (rel.Equals("filewordlist.key", StringComparison.Ordinal))
+            if (rel.Equals(LexiconConstants.WordKeyRelativePath, StringComparison.Ordinal))
             {
                 _lexiconWordKeyUtf8 = fileBytes;
             }
-            else if (rel.Equals("filepatternlist.key", StringComparison.Ordinal))
+            else if (rel.Equals(LexiconConstants.PatternKeyRelativePath, StringComparison.Ordinal))
             {
                 _lexiconPatternKeyUtf8 = fileBytes;
             }
