@@ -26,14 +26,13 @@ public static class ArchiveSplitter
 
         // Example: a 2.5 GB file with 1 GB parts gives 3 parts, the last holding 0.5 GB.
         var partCount = (int)Math.Ceiling((double)fileInfo.Length / maxPartSize);
-        var basePath = archivePath;
 
         using var input = File.OpenRead(archivePath);
         var buffer = new byte[81920];
 
         for (int part = 1; part <= partCount; part++)
         {
-            var partPath = $"{basePath}.{part:D3}";
+            var partPath = $"{archivePath}.{part:D3}";
             // Each part takes a full maxPartSize except the last, which takes what remains.
             var toRead = Math.Min(maxPartSize, fileInfo.Length - input.Position);
 

@@ -24,18 +24,13 @@ public sealed class BrotliAlgorithm : ICompressionAlgorithm
         using var output = new MemoryStream();
         using var encoder = new BrotliEncoder(brotliLevel, windowBits);
 
-        // Compress the block
-        var inputSpan = data;
         // Sized for the worst case, so a single Compress call with isFinalBlock can write
         // everything.
         var buffer = new byte[BrotliEncoder.GetMaxCompressedLength(data.Length)].AsSpan();
-        int totalWritten = 0;
-
-        var status = encoder.Compress(inputSpan, buffer, out _, out int bytesWritten, isFinalBlock: true);
+        var status = encoder.Compress(data, buffer, out _, out int bytesWritten, isFinalBlock: true);
         if (status == System.Buffers.OperationStatus.Done || status == System.Buffers.OperationStatus.DestinationTooSmall)
         {
             output.Write(buffer.Slice(0, bytesWritten));
-            totalWritten += bytesWritten;
         }
 
         // Flush remaining

@@ -62,8 +62,7 @@ internal static class BmpRowDeltaFilter
         if (dataOffset + totalBytes > src.Length) return null;
 
         // Make a writable copy; we mutate the pixel data in place.
-        byte[] out_ = src.ToArray();
-        int pixByteStart = dataOffset;
+        byte[] pixels = src.ToArray();
 
         // Pixel row 0 (bottom of image) stays literal,
         // pixel rows 1..height-1 become deltas against the row below.
@@ -71,15 +70,15 @@ internal static class BmpRowDeltaFilter
         {
             // Rows go downward, so each delta uses the original previous row, which is overwritten
             // only on the next pass.
-            int curRowStart  = pixByteStart +  row      * stride;
-            int prevRowStart = pixByteStart + (row - 1) * stride;
+            int curRowStart  = dataOffset +  row      * stride;
+            int prevRowStart = dataOffset + (row - 1) * stride;
             // Padding bytes are included, so the stride needs no special handling and the
             // transform stays lossless.
             for (int c = 0; c < stride; c++)
-                out_[curRowStart + c] = (byte)(out_[curRowStart + c] - out_[prevRowStart + c]);
+                pixels[curRowStart + c] = (byte)(pixels[curRowStart + c] - pixels[prevRowStart + c]);
         }
         // The header is unchanged, so Reverse can parse the same fields back out.
-        return out_;
+        return pixels;
     }
 
     /// <summary>

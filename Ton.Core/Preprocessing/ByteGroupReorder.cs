@@ -47,7 +47,6 @@ public static class ByteGroupReorder
         // For 10 bytes at stride 3 there are 3 elements and 1 tail byte; the output is columns
         // 0,3,6 | 1,4,7 | 2,5,8 | 9.
         int elements = data.Length / stride;
-        int tail     = data.Length % stride;
 
         int writePos = 0;
         for (int s = 0; s < stride; s++)
@@ -75,7 +74,6 @@ public static class ByteGroupReorder
 
         var output = new byte[data.Length];
         int elements = data.Length / stride;
-        int tail     = data.Length % stride;
 
         int readPos = 0;
         for (int s = 0; s < stride; s++)

@@ -28,7 +28,7 @@ public static class NestedDeflateRecompressor
     /// <summary>
     /// Inputs larger than this are not recompressed.
     /// </summary>
-    public const int MaxFileBytes = 100663296;
+    public const int MaxFileBytes = 96 * 1024 * 1024;
 
     /// <summary>
     /// Each access allocates a new 8-byte array.

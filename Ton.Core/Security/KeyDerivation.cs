@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
+using Ton.Core.Format;
 
 namespace Ton.Core.Security;
 
@@ -12,7 +13,7 @@ public static class KeyDerivation
     /// <summary>
     /// Generates a random 32-byte salt for key derivation.
     /// </summary>
-    public static byte[] GenerateSalt() => RandomNumberGenerator.GetBytes(32);
+    public static byte[] GenerateSalt() => RandomNumberGenerator.GetBytes(TonConstants.SaltSize);
 
     /// <summary>
     /// Derives a 32-byte key from a password and salt using PBKDF2.
@@ -26,10 +27,10 @@ public static class KeyDerivation
         // key from the same password and salt, so existing archives no longer open.
         using var pbkdf2 = new Rfc2898DeriveBytes(
             password, salt,
-            iterations: 600_000,
+            iterations: TonConstants.Pbkdf2Iterations,
             hashAlgorithm: HashAlgorithmName.SHA512);
 
         // 32 bytes matches the AES-256 key length that TonEncryption requires.
-        return pbkdf2.GetBytes(32);
+        return pbkdf2.GetBytes(TonConstants.DerivedKeySize);
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.IO;
 using System.Security.Cryptography;
+using Ton.Core.Format;
 
 namespace Ton.Core.Security;
 
@@ -12,8 +13,8 @@ namespace Ton.Core.Security;
 public sealed class TonEncryption
 {
     private readonly byte[] _key;
-    private const int TagSize = 16;
-    private const int NonceSize = 12;
+    private const int TagSize = TonConstants.AuthTagSize;
+    private const int NonceSize = TonConstants.NonceSize;
 
     /// <summary>
     /// Creates encryption from a raw 32-byte key.
@@ -22,7 +23,7 @@ public sealed class TonEncryption
     public TonEncryption(byte[] key)
     {
         // A wrong length fails here rather than inside AesGcm on the first call.
-        if (key.Length != 32) throw new ArgumentException($"Key must be 32 bytes.");
+        if (key.Length != TonConstants.DerivedKeySize) throw new ArgumentException("Key must be 32 bytes.");
         // The array is kept by reference, so later changes by the caller change the key used.
         _key = key;
     }
