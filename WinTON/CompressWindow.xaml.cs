@@ -66,8 +66,7 @@ public partial class CompressWindow : Window
         MethodCombo.SelectedIndex = 0;
         StrategyCombo.ItemsSource = new[] { "automatic", "fast", "balanced", "maximum ratio" };
         StrategyCombo.SelectedIndex = 0;
-        var c = Environment.ProcessorCount;
-        ThreadsText.Text = c.ToString();
+        ThreadsText.Text = Environment.ProcessorCount.ToString();
         _appSettings = AppSettingsStore.Load();
         // Order matters here: the processor count is set first, then saved app defaults, then the
         // shell profile. Each later step overwrites the earlier one, so the profile wins for every
@@ -277,10 +276,9 @@ public partial class CompressWindow : Window
             outPath += ".ton";
         }
 
-        int threads;
         // An empty, non-numeric, zero or negative thread count falls back to the processor count,
         // with no warning.
-        threads = int.TryParse(ThreadsText.Text, out var t) && t > 0 ? t : Environment.ProcessorCount;
+        int threads = int.TryParse(ThreadsText.Text, out var t) && t > 0 ? t : Environment.ProcessorCount;
 
         if (!TryParseBlockSizeMb(BlockSizeMbText.Text, out var blockSize, out var blockErr))
         {
@@ -444,9 +442,9 @@ public partial class CompressWindow : Window
     {
         // Blank input yields the 4 MB default and succeeds. Non-numeric, zero or negative input
         // fails with a message. The bounds are 65536 and 67108864 bytes.
-        const int defaultBytes = 4 << 20;
-        const int minBytes = 64 << 10;
-        const int maxBytes = 64 << 20;
+        const int defaultBytes = TonConstants.DefaultBlockSize;
+        const int minBytes = TonConstants.MinBlockSize;
+        const int maxBytes = TonConstants.MaxBlockSize;
         error = "";
         blockSizeBytes = defaultBytes;
         if (string.IsNullOrWhiteSpace(text))

@@ -10,7 +10,7 @@ public partial class ImageViewerWindow : Window
     /// <summary>
     /// Holds the path to delete, or empty when nothing should be deleted.
     /// </summary>
-    private readonly string _deleteTempOnClose;
+    private readonly string _tempFileToDelete;
 
     /// <param name="deleteTempOnClose">When true, <paramref name="imagePath"/> is deleted when the window closes (e.g. temp extract for preview).</param>
     public ImageViewerWindow(string title, string displayPath, string imagePath, bool deleteTempOnClose = false)
@@ -18,7 +18,7 @@ public partial class ImageViewerWindow : Window
         InitializeComponent();
         Title = title;
         CaptionBlock.Text = displayPath;
-        _deleteTempOnClose = deleteTempOnClose ? imagePath : "";
+        _tempFileToDelete = deleteTempOnClose ? imagePath : "";
         var bi = new BitmapImage();
         bi.BeginInit();
         // OnLoad reads the whole file during EndInit, so the file is not held open and can be
@@ -36,8 +36,8 @@ public partial class ImageViewerWindow : Window
         try
         {
             // Delete errors are ignored so closing the window never throws.
-            if (!string.IsNullOrEmpty(_deleteTempOnClose) && File.Exists(_deleteTempOnClose))
-                File.Delete(_deleteTempOnClose);
+            if (!string.IsNullOrEmpty(_tempFileToDelete) && File.Exists(_tempFileToDelete))
+                File.Delete(_tempFileToDelete);
         }
         catch
         {

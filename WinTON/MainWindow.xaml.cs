@@ -1376,10 +1376,10 @@ public partial class MainWindow : Window
                     continue;
                 // Flat extraction maps every entry to its file name directly under the
                 // destination. The clash check must mirror that mapping.
-                var rel2 = flat
+                var destFile = flat
                     ? Path.Combine(destination, Path.GetFileName(rel))
                     : Path.Combine(destination, rel.Replace('/', Path.DirectorySeparatorChar));
-                if (File.Exists(rel2))
+                if (File.Exists(destFile))
                     return true;
             }
 
@@ -2446,12 +2446,7 @@ public partial class MainWindow : Window
     /// Setting OverrideCursor to null restores normal per-control cursors.
     /// </summary>
     private void SetBusy(bool busy) =>
-        Dispatcher.Invoke(() =>
-        {
-            var c = busy ? Cursors.Wait : null;
-            Mouse.OverrideCursor = c;
-            return c;
-        });
+        Dispatcher.Invoke(() => Mouse.OverrideCursor = busy ? Cursors.Wait : null);
 
     private void ApplyPreviewVisibility(bool visible)
     {
