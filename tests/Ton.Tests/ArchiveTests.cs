@@ -29,7 +29,7 @@ public sealed class TempTree : IDisposable
         File.WriteAllBytes(Path.Combine(Data, "pic.png"), Png(withText: true));
     }
 
-    public string File_(string rel) => Path.Combine(Data, rel.Replace('/', Path.DirectorySeparatorChar));
+    public string DataPath(string rel) => Path.Combine(Data, rel.Replace('/', Path.DirectorySeparatorChar));
 
     /// <summary>A small valid RGB PNG; with a tEXt chunk that metadata stripping removes.</summary>
     public static byte[] Png(bool withText)
@@ -193,7 +193,7 @@ public class ArchiveTests : IDisposable
     {
         var unit = new byte[40_000];
         new Random(3).NextBytes(unit);
-        File.WriteAllBytes(_tree.File_("repeat.bin"), Enumerable.Repeat(unit, 12).SelectMany(b => b).ToArray());
+        File.WriteAllBytes(_tree.DataPath("repeat.bin"), Enumerable.Repeat(unit, 12).SelectMany(b => b).ToArray());
         var o = Fast();
         o.Method = CompressionMethod.Store;
         long plainSize = new FileInfo(Create(o)).Length;
@@ -207,7 +207,7 @@ public class ArchiveTests : IDisposable
     [Fact]
     public void WholeFileDedup_IdenticalFilesShareOneBlockRange()
     {
-        File.Copy(_tree.File_("blob.bin"), _tree.File_("sub/blob-copy.bin"));
+        File.Copy(_tree.DataPath("blob.bin"), _tree.DataPath("sub/blob-copy.bin"));
         var o = Fast();
         o.EnableWholeFileDedup = true;
         var archive = Create(o);
@@ -222,7 +222,7 @@ public class ArchiveTests : IDisposable
     public void TrainedDictionary_IsEmbeddedAndUsed()
     {
         for (int i = 0; i < 20; i++)
-            File.WriteAllText(_tree.File_($"sub/rec{i}.json"), $"{{\"id\":{i},\"name\":\"record number {i}\",\"kind\":\"sample\",\"tags\":[\"a\",\"b\"]}}");
+            File.WriteAllText(_tree.DataPath($"sub/rec{i}.json"), $"{{\"id\":{i},\"name\":\"record number {i}\",\"kind\":\"sample\",\"tags\":[\"a\",\"b\"]}}");
         var o = Fast();
         o.TrainDictionary = true;
         var archive = Create(o);
@@ -247,7 +247,7 @@ public class ArchiveTests : IDisposable
         var entries = new TonArchiveReader(new TonExtractOptions()).ListArchive(archive);
         Assert.All(entries, e => Assert.Equal(0, e.ModifiedUtc));
         var png = entries.Single(e => e.RelativePath.EndsWith(".png"));
-        Assert.True(png.OriginalSize < (ulong)new FileInfo(_tree.File_("pic.png")).Length);
+        Assert.True(png.OriginalSize < (ulong)new FileInfo(_tree.DataPath("pic.png")).Length);
         AssertRoundTrip(archive, expected: p =>
         {
             var data = Ton.Core.Metadata.MetadataStripper.StripMetadata(File.ReadAllBytes(p), p);
@@ -291,8 +291,8 @@ public class ArchiveTests : IDisposable
     [Fact]
     public void LexiconLayer_KeysFirst_PreviewDeepVerifyAndPartialExtractRestore()
     {
-        File.Delete(_tree.File_("blob.bin"));
-        File.WriteAllBytes(_tree.File_("sub/latin1.log"),
+        File.Delete(_tree.DataPath("blob.bin"));
+        File.WriteAllBytes(_tree.DataPath("sub/latin1.log"),
             Encoding.Latin1.GetBytes(string.Concat(Enumerable.Repeat("café crème namespace dictionary\n", 400))));
         var o = Fast();
         o.EnableLexiconPipeline = true;
@@ -308,14 +308,14 @@ public class ArchiveTests : IDisposable
 
         var dir = Extract(archive, new TonExtractOptions { IncludePatterns = ["*.txt"] });
         Assert.Equal(["readme.txt"], Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
-        Assert.Equal(File.ReadAllBytes(_tree.File_("readme.txt")), File.ReadAllBytes(Path.Combine(dir, "data", "readme.txt")));
+        Assert.Equal(File.ReadAllBytes(_tree.DataPath("readme.txt")), File.ReadAllBytes(Path.Combine(dir, "data", "readme.txt")));
     }
 
     [Fact]
     public void LexiconLayer_IsDroppedWhenAFileDoesNotRestore()
     {
         var token = Encoding.UTF8.GetBytes("\uF000\uF001\uF002 compression compression compression");
-        File.WriteAllBytes(_tree.File_("tokens.txt"), Enumerable.Repeat(token, 50).SelectMany(b => b).ToArray());
+        File.WriteAllBytes(_tree.DataPath("tokens.txt"), Enumerable.Repeat(token, 50).SelectMany(b => b).ToArray());
         var logLines = new List<string>();
         var o = Fast();
         o.EnableLexiconPipeline = true;
@@ -332,7 +332,7 @@ public class ArchiveTests : IDisposable
         Directory.Delete(_tree.Data, recursive: true);
         Directory.CreateDirectory(_tree.Data);
         var words = Enumerable.Range(0, 2310).SelectMany(i => Enumerable.Repeat($"w{i:D5}abcdefghij", 4));
-        File.WriteAllText(_tree.File_("words.txt"), "\uF900 " + string.Join(' ', words));
+        File.WriteAllText(_tree.DataPath("words.txt"), "\uF900 " + string.Join(' ', words));
         var o = Fast();
         o.EnableLexiconPipeline = true;
         Assert.True(Header(Create(o)).Flags.HasFlag(TonFlags.LexiconLayer));
@@ -352,7 +352,7 @@ public class ArchiveTests : IDisposable
         for (int y = 0; y < 48; y++)
             for (int x = 0; x < 64; x++)
                 bw.Write([(byte)(x * 4), (byte)(y * 5), (byte)(x + y)]);
-        File.WriteAllBytes(_tree.File_("pic.bmp"), bmp.ToArray());
+        File.WriteAllBytes(_tree.DataPath("pic.bmp"), bmp.ToArray());
 
         var wav = new MemoryStream();
         var ww = new BinaryWriter(wav);
@@ -365,7 +365,7 @@ public class ArchiveTests : IDisposable
         ww.Write(40_000);
         for (int i = 0; i < 20_000; i++)
             ww.Write((short)(8000 * Math.Sin(i / 20.0)));
-        File.WriteAllBytes(_tree.File_("tone.wav"), wav.ToArray());
+        File.WriteAllBytes(_tree.DataPath("tone.wav"), wav.ToArray());
 
         AssertRoundTrip(Create(Fast()));
     }
@@ -413,7 +413,7 @@ public class ArchiveTests : IDisposable
         Assert.Equal("mine", File.ReadAllText(Path.Combine(dir, "code.cs")));
         Assert.True(File.Exists(Path.Combine(dir, "readme.txt")));
         new TonArchiveReader(new TonExtractOptions { FlatExtract = true, Overwrite = true }).Extract(archive, dir);
-        Assert.Equal(File.ReadAllText(_tree.File_("sub/code.cs")), File.ReadAllText(Path.Combine(dir, "code.cs")));
+        Assert.Equal(File.ReadAllText(_tree.DataPath("sub/code.cs")), File.ReadAllText(Path.Combine(dir, "code.cs")));
     }
 
     [Theory]
@@ -421,7 +421,7 @@ public class ArchiveTests : IDisposable
     [InlineData(false)]
     public void DialogCombinations_WithPasswordDictionaryAndDedup_RoundTrip(bool solid)
     {
-        File.Copy(_tree.File_("readme.txt"), _tree.File_("sub/readme-copy.txt"));
+        File.Copy(_tree.DataPath("readme.txt"), _tree.DataPath("sub/readme-copy.txt"));
         var archive = Create(new TonCompressOptions
         {
             Password = "pw", Solid = solid, SolidContinuousStream = solid, TrainDictionary = true, EnableDedup = true,

@@ -36,7 +36,7 @@ public class WinTonTests : IDisposable
         var archive = Path.Combine(_tree.Root, "a.ton");
         File.WriteAllText(archive, "x");
         File.WriteAllText(archive + ".001", "x");
-        var readme = _tree.File_("readme.txt");
+        var readme = _tree.DataPath("readme.txt");
 
         Assert.Equal((ShellLaunchKind.ExtractDialog, string.Join("|", archive)), Parse("/extract", "", archive));
         Assert.Equal((ShellLaunchKind.ExtractHere, string.Join("|", archive)), Parse("-extracthere", archive));
@@ -95,7 +95,7 @@ public class WinTonTests : IDisposable
         File.WriteAllText(gz, "x");
         Assert.Equal(Path.Combine(_tree.Data, "report.tar.ton"), CompressResult.GuessOutputPathForPaths([gz]));
         Assert.Equal(Path.Combine(_tree.Data, "Archive.ton"),
-            CompressResult.GuessOutputPathForPaths([_tree.File_("sub/code.cs"), gz, Path.Combine(_tree.Root, "gone")]));
+            CompressResult.GuessOutputPathForPaths([_tree.DataPath("sub/code.cs"), gz, Path.Combine(_tree.Root, "gone")]));
         Assert.Equal(Path.Combine(Environment.CurrentDirectory, "archive.ton"), CompressResult.GuessOutputPathForPaths([]));
     }
 
@@ -110,7 +110,7 @@ public class WinTonTests : IDisposable
             (plain.Options.Method, plain.Options.Level, plain.Options.StrategyProfile, plain.Options.Threads));
 
         ShellProfileStore.Save(new ShellCompressProfile { Method = "store", Level = 40, Threads = 3, Solid = true, Strategy = "Fast" });
-        var r = CompressResult.CreateForShellQuickCompress([_tree.File_("readme.txt")])!;
+        var r = CompressResult.CreateForShellQuickCompress([_tree.DataPath("readme.txt")])!;
         Assert.Equal(Path.Combine(_tree.Data, "readme.ton"), r.OutputPath);
         Assert.Equal((CompressionMethod.Store, 22, 3, true, ArchiveCompressionStrategyProfile.Fast),
             (r.Options.Method, r.Options.Level, r.Options.Threads, r.Options.Solid, r.Options.StrategyProfile));
