@@ -101,8 +101,7 @@ public partial class CompressWindow : Window
             _ => m,
         };
         // Any name outside the combo's list becomes auto.
-        var allowedMethods = new[] { "auto", "zstd", "brotli", "lzma", "ppmd", "store" };
-        MethodCombo.SelectedItem = allowedMethods.Contains(m) ? m : "auto";
+        MethodCombo.SelectedItem = MethodCombo.Items.Contains(m) ? m : "auto";
         // Clamping keeps out-of-range stored levels within the slider's 1–22 range instead of
         // letting the slider coerce them.
         LevelSlider.Value = Math.Clamp(prof.Level, 1, 22);
